@@ -103,7 +103,7 @@ namespace MeridianScheduler
             {
                 int port = Port();
                 if (port == 0) return null;
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + port + path);
+                WebRequest request = WebRequest.Create("http://127.0.0.1:" + port + path);
                 request.Method = "POST";
                 // Loopback calls must not go through a system proxy.
                 request.Proxy = null;
