@@ -160,7 +160,7 @@ namespace MeridianScheduler
             background = startInBackground;
             ContextMenuStrip menu = new ContextMenuStrip();
             ToolStripMenuItem open = new ToolStripMenuItem("Open Meridian Scheduler", null, delegate { Program.OpenPage(null); });
-            open.Font = new System.Drawing.Font(open.Font, FontStyle.Bold);
+            open.Font = new Font(open.Font, FontStyle.Bold);
             menu.Items.Add(open);
             menu.Items.Add("Help", null, delegate { Program.OpenPage("help"); });
             menu.Items.Add("Open data folder", null, delegate { if (Directory.Exists(Program.Data)) Process.Start("explorer.exe", "\"" + Program.Data + "\""); });
