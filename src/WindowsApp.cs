@@ -166,7 +166,7 @@ namespace MeridianScheduler
             menu.Items.Add("Open data folder", null, delegate { if (Directory.Exists(Program.Data)) Process.Start("explorer.exe", "\"" + Program.Data + "\""); });
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("Quit", null, delegate { Quit(); });
-            icon = new NotifyIcon { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath), Text = "Meridian Automation Scheduler", ContextMenuStrip = menu, Visible = true };
+            icon = new NotifyIcon { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath), Text = Program.Title, ContextMenuStrip = menu, Visible = true };
             icon.DoubleClick += delegate { Program.OpenPage(null); };
             SystemEvents.SessionEnding += delegate { Quit(); };
             // Removes a stale port file before the host starts. Until the new host writes it,
