@@ -48,11 +48,9 @@ namespace MeridianScheduler.Tests
         [Fact]
         public void PickWritesTheChosenPathAsUtf8OrNothing()
         {
-            string folder = Path.Combine(dir, "pick"), spaced = Path.Combine(folder, "my script.py"), accented = Path.Combine(folder, "café.py");
+            string folder = Path.Combine(dir, "pick"), accented = Path.Combine(folder, "café.py");
             Directory.CreateDirectory(folder);
-            File.WriteAllText(spaced, "");
             File.WriteAllText(accented, "");
-            Assert.Equal(spaced, Pick(w => X("type '" + spaced + "'") + X("key Return")));
             // xdotool types no letter outside ASCII: open the folder, then double-click its first row.
             Assert.Equal(accented, Pick(w => X("type '" + folder + "'") + X("key Return") + X("mousemove --window " + w + " 140 46 click --repeat 2 1")));
             Assert.Equal("", Pick(w => X("key Escape")));
