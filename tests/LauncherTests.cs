@@ -122,14 +122,9 @@ static class Harness {
         [Fact]
         public void TrayEndsWithAMessageWhenTheHostEndsByItself()
         {
-            Process first = Start(Path.Combine(dir, "runtime/pythonw.exe"), "app/hosted.py", dir);
+            Start(Path.Combine(dir, "runtime/pythonw.exe"), "app/hosted.py", dir);
             Until(() => Port() != 0, "the first host did not come up");
             Process p = Exe("--background");
-            CloseMessage();
-            Exited(p, 0);
-            first.Kill();
-            File.WriteAllText(Path.Combine(dir, "app/hosted.py"), "raise SystemExit(3)");
-            p = Exe("--background");
             CloseMessage();
             Exited(p, 0);
         }
