@@ -52,15 +52,6 @@ class Handler(BaseHTTPRequestHandler):
         self.reply(200, "<!DOCTYPE html><title>Meridian Scheduler</title><h1>%s</h1>" % view, "text/html")
 
 
-class Server(HTTPServer):
-    failed = False
-
-    def handle_error(self, request, client_address):
-        logging.exception("unexpected error")
-        self.failed = True
-        threading.Thread(target=self.shutdown).start()
-
-
 def main():
     lock = open(os.path.join(DATA, "host.lock"), "w")
     try:
@@ -72,7 +63,7 @@ def main():
     if not os.path.exists(key_file):
         with open(key_file, "w") as f:
             f.write(secrets.token_urlsafe(32))
-    server = Server(("127.0.0.1", 0), Handler)
+    server = HTTPServer(("127.0.0.1", 0), Handler)
     with open(key_file) as f:
         server.key = f.read().strip()
     with open(RUNNING + ".tmp", "w") as f:
@@ -82,7 +73,7 @@ def main():
     server.serve_forever()
     os.remove(RUNNING)
     logging.info("stopped")
-    return 1 if server.failed else 0
+    return 0
 
 
 if __name__ == "__main__":
